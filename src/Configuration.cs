@@ -84,9 +84,9 @@ public class Configuration : IPluginConfiguration
         if (Version < 2)
         {
             // Settings older than version 2 only had the on/off flag, so it is mapped onto the new
-            // mode: true becomes WhenRollResultStarts and false becomes Disabled, not the
+            // mode: true becomes WhenPlayerRolls and false becomes Never, not the
             // WhenItemAppears default new installs get.
-            LootAutoOpenMode = LootWindowAutoOpen ? LootAutoOpenMode.WhenRollResultStarts : LootAutoOpenMode.Disabled;
+            LootAutoOpenMode = LootWindowAutoOpen ? LootAutoOpenMode.WhenPlayerRolls : LootAutoOpenMode.Never;
             LootCompletedCollapseDelaySeconds = 8;
             LootWindowShowCountdown = true;
             LootWindowAnimations = true;

@@ -75,8 +75,9 @@ public static class ConfigurationTransferService
             }
 
             // Copying through a JSON round-trip keeps the existing target instance, so code
-            // holding a reference to it sees the new values.
-            JsonConvert.PopulateObject(Export(importedConfiguration), target);
+            // holding a reference to it sees the new values. Lists are replaced, not appended to.
+            JsonConvert.PopulateObject(Export(importedConfiguration), target,
+                new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             target.Migrate();
             target.Save();
             status = $"Configuration imported. Previous settings: {backupPath}";

@@ -1,6 +1,5 @@
 namespace ZeroTweaks.Modules;
 
-using ZeroTweaks.Services;
 
 /// <summary>
 /// Stable item facts retained so a historical drop survives client restarts.

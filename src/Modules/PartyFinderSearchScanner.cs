@@ -434,12 +434,12 @@ public sealed class PartyFinderSearchScanner : IDisposable
                 (int)listing.SecondsRemaining,
                 canFill,
                 (uint)listing.RawDuty,
-                listing.Objective,
-                listing.Conditions,
+                (PartyFinderSearchObjective)listing.Objective,
+                (PartyFinderSearchCompletionStatus)listing.Conditions,
                 textJobs,
                 onePlayerPerJob,
-                listing.LootRules,
-                listing.DutyFinderSettings);
+                (PartyFinderSearchLootRule)listing.LootRules,
+                (PartyFinderSearchDutyFinderSetting)listing.DutyFinderSettings);
 
             var stored = new StoredListing(
                 listing.Id,
@@ -899,7 +899,7 @@ public sealed class PartyFinderSearchScanner : IDisposable
         Plugin.Log.Warning(ex, message);
     }
 
-    private static string ResolvePartyWorldName(IPartyMember member)
+    private static string ResolvePartyWorldName(Dalamud.Game.ClientState.Party.IPartyMember member)
     {
         try
         {

@@ -231,8 +231,8 @@ public sealed class Roll : IDisposable {
         RefreshItemInfo(drop, lootEvent.ItemId);
 
         PassSource source = lootEvent.RollType.Equals("Pass", StringComparison.OrdinalIgnoreCase)
-            ? PassSource.Explicit
-            : PassSource.Normal;
+            ? PassSource.Reported
+            : PassSource.None;
         RollEntry entry = new(playerName, lootEvent.RollType, drop.ItemName, lootEvent.RollValue, source);
         AddOrReplaceRoll(drop.PendingRolls, entry);
         // Recording the roller as a lot-cast member lets the everyone-passed check on

@@ -4,43 +4,6 @@ using System.Linq;
 
 namespace ZeroTweaks.UiBuilder;
 
-public enum UiBuilderElementKind
-{
-    Text,
-    WrappedText,
-    BulletText,
-    Button,
-    Checkbox,
-    InputText,
-    SliderInt,
-    Combo,
-    Separator,
-    Spacing,
-    SectionHeader,
-    MetricRow,
-    Card,
-    StatusRow,
-    ProgressBar,
-    StatusBadge
-}
-
-public enum UiBuilderAccent
-{
-    Blue,
-    Gold,
-    Green,
-    Amber,
-    Red,
-    Muted,
-    Gray
-}
-
-public enum UiBuilderTheme
-{
-    Dalamud,
-    ZeroLoot
-}
-
 [Serializable]
 public sealed class UiBuilderProject
 {
@@ -49,7 +12,7 @@ public sealed class UiBuilderProject
     public string Namespace { get; set; } = "MyPlugin.Windows";
     public string ClassName { get; set; } = "MyWindow";
     public string WindowTitle { get; set; } = "My Dalamud Window";
-    public UiBuilderTheme Theme { get; set; } = UiBuilderTheme.Dalamud;
+    public UiBuilderTheme Theme { get; set; } = UiBuilderTheme.Standard;
     public int MinimumWidth { get; set; } = 420;
     public int MinimumHeight { get; set; } = 280;
     public bool ShowGrid { get; set; }

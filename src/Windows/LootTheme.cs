@@ -1,5 +1,4 @@
 using System.Numerics;
-using ZeroTweaks.Config;
 
 namespace ZeroTweaks.Windows;
 

@@ -168,7 +168,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                 DrawNavigationItem("Changelog", TabType.Changelog, LootTheme.Muted);
                 DrawNavigationItem("Commands", TabType.Commands, LootTheme.Gold);
             },
-            fillColor: LootTheme.Sidebar);
+            background: LootTheme.Sidebar);
     }
 
     private void DrawLogo()

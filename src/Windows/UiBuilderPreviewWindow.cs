@@ -46,7 +46,7 @@ public sealed class UiBuilderPreviewWindow : Window
             MaximumSize = new Vector2(float.MaxValue, float.MaxValue),
         };
 
-        if (project.Theme == UiBuilderTheme.None)
+        if (project.Theme == UiBuilderTheme.Standard)
             return;
 
         if (project.Theme == UiBuilderTheme.ZeroLoot)

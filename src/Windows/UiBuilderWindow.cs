@@ -66,7 +66,7 @@ public sealed class UiBuilderWindow : Window
                 "Build API 15 windows visually and export clean C# without leaving the plugin.",
                 LootTheme.Success,
                 "ZERO TWEAKS TOOL");
-            LootUi.DrawCard("##UiBuilderToolbar", 190f, DrawToolbar, LootTheme.Gold, alwaysBorder: true);
+            LootUi.DrawCard("##UiBuilderToolbar", 190f, DrawToolbar, LootTheme.Gold);
             DrawPendingDeletion();
             DrawImportPanel();
 
@@ -409,7 +409,7 @@ public sealed class UiBuilderWindow : Window
                 showImportPanel = false;
                 importJson = string.Empty;
             }
-        }, LootTheme.Need, alwaysBorder: true);
+        }, LootTheme.Need);
     }
 
     private void DrawPendingDeletion()
@@ -446,7 +446,7 @@ public sealed class UiBuilderWindow : Window
             ImGui.SameLine();
             if (ImGui.Button("Cancel"))
                 pendingProjectDeletion = Guid.Empty;
-        }, LootTheme.Waiting, alwaysBorder: true);
+        }, LootTheme.Waiting);
     }
 
     private void DrawPaletteAndStructure(UiBuilderProject project)
@@ -509,7 +509,7 @@ public sealed class UiBuilderWindow : Window
         ImGui.Spacing();
         ImGui.Separator();
         ImGui.Spacing();
-        LootUi.DrawSectionHeader("Structure", color: LootTheme.Success);
+        LootUi.DrawSectionHeader("Structure", accent: LootTheme.Success);
         if (project.Elements.Count == 0)
         {
             ImGui.TextDisabled("The window is empty.");
@@ -1026,7 +1026,7 @@ public sealed class UiBuilderWindow : Window
                 ImGui.SameLine();
             // Metric values cycle through gold, blue and green by position, so a fourth metric is
             // gold again.
-            var accent = index % 3 switch
+            var accent = (index % 3) switch
             {
                 0 => GetPreviewAccent(UiBuilderAccent.Gold, drawingTheme),
                 1 => GetPreviewAccent(UiBuilderAccent.Blue, drawingTheme),

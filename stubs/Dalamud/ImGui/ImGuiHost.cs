@@ -1,0 +1,136 @@
+// Stand-in for Dalamud's ImGui (the game and Dalamud are not available here): the host's controls for frames, clicks, inputs and the clipboard.
+using Dalamud.Bindings.ImGui;
+
+namespace HostStandIn;
+
+/// <summary>
+/// Plays the player's mouse and keyboard for the stand-in ImGui. Queue clicks and inputs, then draw one
+/// frame between <see cref="BeginFrame"/> and <see cref="EndFrame"/> (WindowSystem.Draw does both itself
+/// when no frame is open). What the windows draw is printed through <see cref="HostOutput"/>.
+/// </summary>
+public static class ImGuiHost
+{
+    private static readonly List<string> QueuedClicks = [];
+    private static readonly List<(string Label, string? Text)> QueuedInputs = [];
+    private static readonly List<string> Clicks = [];
+    private static readonly List<(string Label, string? Text)> Inputs = [];
+    private static readonly List<string> Notes = [];
+    private static readonly HashSet<string> OpenPopups = new(StringComparer.Ordinal);
+
+    /// <summary>The clipboard: ImGui.SetClipboardText writes it, ImGui.GetClipboardText reads it.</summary>
+    public static string Clipboard { get; set; } = string.Empty;
+
+    /// <summary>True between BeginFrame and EndFrame.</summary>
+    public static bool InFrame { get; private set; }
+
+    /// <summary>On the next frame, the first widget drawn whose full or visible label is <paramref name="label"/> is activated.</summary>
+    public static void QueueClick(string label) => QueuedClicks.Add(label);
+
+    /// <summary>On the next frame, the first text/number/slider widget with that label takes <paramref name="text"/> and reports a change.</summary>
+    public static void QueueInput(string label, string text) => QueuedInputs.Add((label, text));
+
+    /// <summary>Like QueueInput for a typed "label text" line: the widget whose label starts the line takes the rest.</summary>
+    public static void QueueInputLine(string line) => QueuedInputs.Add((line, null));
+
+    /// <summary>Starts a frame: the queued clicks and inputs apply to it. A frame with none closes every open popup.</summary>
+    public static void BeginFrame()
+    {
+        if (InFrame) EndFrame();
+        Clicks.AddRange(QueuedClicks);
+        Inputs.AddRange(QueuedInputs);
+        QueuedClicks.Clear();
+        QueuedInputs.Clear();
+        if (Clicks.Count == 0 && Inputs.Count == 0) OpenPopups.Clear();
+        ImGui.BeginDrawing(null);
+        InFrame = true;
+    }
+
+    /// <summary>Ends the frame: prints the host notes of the frame and one line per click or input nothing took.</summary>
+    public static void EndFrame()
+    {
+        ImGui.EndDrawing();
+        foreach (var note in Notes) HostOutput.WriteLine(note);
+        foreach (var label in Clicks) HostOutput.WriteLine($"[host] nothing to click: {label}");
+        foreach (var (label, _) in Inputs) HostOutput.WriteLine($"[host] nothing to input: {label}");
+        Notes.Clear();
+        Clicks.Clear();
+        Inputs.Clear();
+        InFrame = false;
+    }
+
+    /// <summary>Draws one frame: BeginFrame, <paramref name="draw"/>, EndFrame (for tests that draw without a WindowSystem).</summary>
+    public static void Frame(Action draw)
+    {
+        BeginFrame();
+        try
+        {
+            draw();
+        }
+        finally
+        {
+            EndFrame();
+        }
+    }
+
+    /// <summary>Forgets queued clicks and inputs, open popups, header states and the clipboard (for tests).</summary>
+    public static void Reset()
+    {
+        QueuedClicks.Clear();
+        QueuedInputs.Clear();
+        Clicks.Clear();
+        Inputs.Clear();
+        Notes.Clear();
+        OpenPopups.Clear();
+        InFrame = false;
+        Clipboard = string.Empty;
+        ImGui.ResetState();
+    }
+
+    /// <summary>The label ImGui shows: the part before "##".</summary>
+    internal static string VisibleLabel(string label)
+    {
+        var index = label.IndexOf("##", StringComparison.Ordinal);
+        return index < 0 ? label : label[..index];
+    }
+
+    /// <summary>Takes the first queued click for this widget label, if any.</summary>
+    internal static bool TakeClick(string label)
+    {
+        var index = Clicks.FindIndex(click => Matches(click, label));
+        if (index < 0) return false;
+        Clicks.RemoveAt(index);
+        return true;
+    }
+
+    /// <summary>Takes the first queued input for this widget label, if any.</summary>
+    internal static bool TakeInput(string label, out string text)
+    {
+        var index = Inputs.FindIndex(input => input.Text == null ? LineText(input.Label, label) != null : Matches(input.Label, label));
+        text = index < 0 ? string.Empty : Inputs[index].Text ?? LineText(Inputs[index].Label, label)!;
+        if (index < 0) return false;
+        Inputs.RemoveAt(index);
+        return true;
+    }
+
+    /// <summary>Queues a "[host]" line printed at the end of the frame.</summary>
+    internal static void Note(string line) => Notes.Add($"[host] {line}");
+
+    internal static void OpenPopup(string id) => OpenPopups.Add(id);
+
+    internal static void ClosePopup(string id) => OpenPopups.Remove(id);
+
+    internal static bool IsPopupOpen(string id) => OpenPopups.Contains(id);
+
+    private static string? LineText(string line, string label)
+    {
+        foreach (var prefix in new[] { label, VisibleLabel(label) })
+        {
+            if (prefix.Length > 0 && line == prefix) return string.Empty;
+            if (prefix.Length > 0 && line.StartsWith(prefix + " ", StringComparison.Ordinal)) return line[(prefix.Length + 1)..];
+        }
+        return null;
+    }
+
+    private static bool Matches(string queued, string label) =>
+        queued == label || queued == VisibleLabel(label);
+}

@@ -1,0 +1,175 @@
+// Stand-in for Dalamud's window system (the game and Dalamud are not available here): plug-in windows and the WindowSystem that draws them.
+using System.Numerics;
+using Dalamud.Bindings.ImGui;
+using HostStandIn;
+
+namespace Dalamud.Interface.Windowing;
+
+/// <summary>A plug-in window. WindowSystem.Draw prints "== title ==" and then what Draw draws.</summary>
+public abstract class Window
+{
+    protected Window(string name)
+    {
+        WindowName = name;
+    }
+
+    /// <summary>The ImGui name: the title before "##", the ID after it.</summary>
+    public string WindowName { get; set; }
+
+    public bool IsOpen { get; set; }
+
+    /// <summary>Always false here: no window has the player's focus.</summary>
+    public bool IsFocused => false;
+
+    public Vector2? Size { get; set; }
+
+    public ImGuiCond SizeCondition { get; set; }
+
+    public WindowSizeConstraints? SizeConstraints { get; set; }
+
+    public ImGuiWindowFlags Flags { get; set; }
+
+    public float? BgAlpha { get; set; }
+
+    public bool AllowPinning { get; set; } = true;
+
+    public bool AllowClickthrough { get; set; } = true;
+
+    public bool AllowBackgroundBlur { get; set; }
+
+    public List<TitleBarButton> TitleBarButtons { get; set; } = [];
+
+    /// <summary>Whether the window system last saw it open (for OnOpen / OnClose).</summary>
+    internal bool WasOpen { get; set; }
+
+    public void Toggle() => IsOpen = !IsOpen;
+
+    /// <summary>Checked each frame before drawing; false skips the window this frame.</summary>
+    public virtual bool DrawConditions() => true;
+
+    public virtual void OnOpen()
+    {
+    }
+
+    public virtual void OnClose()
+    {
+    }
+
+    /// <summary>Called before the window begins (style pushes go here).</summary>
+    public virtual void PreDraw()
+    {
+    }
+
+    public abstract void Draw();
+
+    /// <summary>Called after the window ends.</summary>
+    public virtual void PostDraw()
+    {
+    }
+}
+
+public struct WindowSizeConstraints
+{
+    public Vector2 MinimumSize { get; set; }
+
+    public Vector2 MaximumSize { get; set; }
+}
+
+/// <summary>An extra icon button in a window's title bar (kept, not drawn here).</summary>
+public sealed class TitleBarButton
+{
+    public FontAwesomeIcon Icon { get; set; }
+
+    public Action<ImGuiMouseButton>? Click { get; set; }
+
+    public Action? ShowTooltip { get; set; }
+}
+
+/// <summary>Draws its open windows, in the order they were added.</summary>
+public sealed class WindowSystem
+{
+    private readonly List<Window> windows = [];
+
+    /// <summary>Creates the system; the ImGui ID namespace is not needed here.</summary>
+    public WindowSystem(string? imNamespace = null)
+    {
+    }
+
+    public IReadOnlyList<Window> Windows => windows;
+
+    /// <summary>Adds a window; a second window with the same name is refused, as ImGui IDs must be unique.</summary>
+    public void AddWindow(Window window)
+    {
+        if (windows.Any(other => other.WindowName == window.WindowName))
+            throw new ArgumentException($"A window named {window.WindowName} is already added.", nameof(window));
+        windows.Add(window);
+    }
+
+    public void RemoveWindow(Window window) => windows.Remove(window);
+
+    public void RemoveAllWindows() => windows.Clear();
+
+    /// <summary>
+    /// Draws every open window (OnOpen/OnClose on a change, DrawConditions, PreDraw, Draw, PostDraw) and prints
+    /// it. Opens and ends an ImGuiHost frame itself when none is open.
+    /// </summary>
+    public void Draw()
+    {
+        var ownFrame = !ImGuiHost.InFrame;
+        if (ownFrame) ImGuiHost.BeginFrame();
+        try
+        {
+            foreach (var window in windows.ToArray())
+                DrawWindow(window);
+        }
+        finally
+        {
+            if (ownFrame) ImGuiHost.EndFrame();
+        }
+    }
+
+    private static void DrawWindow(Window window)
+    {
+        if (!window.IsOpen)
+        {
+            NoteClosed(window);
+            return;
+        }
+
+        if (!window.WasOpen)
+        {
+            window.WasOpen = true;
+            window.OnOpen();
+        }
+
+        if (!window.DrawConditions()) return;
+
+        var title = ImGuiHost.VisibleLabel(window.WindowName);
+        ImGui.BeginDrawing(window);
+        try
+        {
+            window.PreDraw();
+            HostOutput.WriteLine($"== {title} ==");
+            window.Draw();
+            window.PostDraw();
+        }
+        catch (Exception exception)
+        {
+            // Dalamud keeps drawing the other windows when one throws; the error is reported instead.
+            ImGuiHost.Note($"{title}: {exception.GetType().Name}: {exception.Message}");
+        }
+        finally
+        {
+            ImGui.EndDrawing();
+        }
+
+        if (!window.IsOpen) NoteClosed(window);
+    }
+
+    private static void NoteClosed(Window window)
+    {
+        if (!window.WasOpen) return;
+        window.WasOpen = false;
+        window.OnClose();
+    }
+}
