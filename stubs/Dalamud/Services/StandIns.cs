@@ -234,7 +234,8 @@ public sealed class ChatGuiStandIn : IChatGui
         SeString message = text;
         Item item = GameData.Sheet<Item>()
             .Where(row => row.Name.ExtractText().Length > 0 && text.Contains(row.Name.ExtractText(), StringComparison.Ordinal))
-            .MaxBy(row => row.Name.ExtractText().Length);
+            .OrderByDescending(row => row.Name.ExtractText().Length)
+            .FirstOrDefault();
         if (item.RowId != 0) message.Payloads.Insert(0, new ItemPayload(item.RowId));
         ChatMessage?.Invoke(new ChatMessageStandIn((XivChatType)type, message));
     }
