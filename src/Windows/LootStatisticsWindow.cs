@@ -31,8 +31,14 @@ public sealed class LootStatisticsWindow : Window
         if (statistics.Count == 0 || !ImGui.BeginTable("##LootStatistics", 7, ImGuiTableFlags.SizingStretchSame))
             return;
 
-        foreach (var header in new[] { "Player", "Rolls", "Average", "Highest", "Need avg", "Greed avg", "Wins" })
+        var headers = new[] { "Player", "Rolls", "Average", "Highest", "Need avg", "Greed avg", "Wins" };
+        foreach (var header in headers)
             ImGui.TableSetupColumn(header, ImGuiTableColumnFlags.WidthStretch, 0);
+        foreach (var header in headers)
+        {
+            ImGui.TableNextColumn();
+            ImGui.TextColored(LootTheme.Muted, header);
+        }
         foreach (var player in statistics)
         {
             ImGui.TableNextColumn();
