@@ -72,6 +72,10 @@ public sealed class HostSession : IDisposable
             case "input":
                 ImGuiHost.QueueInputLine(rest);
                 break;
+            case "drag" when rest.Contains(" -> ", StringComparison.Ordinal):
+                var drag = rest.Split(" -> ", 2);
+                ImGuiHost.QueueDrag(drag[0], drag[1]);
+                break;
             case "clipboard":
                 if (rest.Length == 0) HostOutput.WriteLine($"[clipboard] {ImGuiHost.Clipboard}");
                 else ImGuiHost.Clipboard = rest;

@@ -23,6 +23,7 @@ public static class ImGui
     private static readonly Stack<Vector2> CursorStack = new();
     private static readonly Stack<string> PopupIds = new();
     private static Window? currentWindow;
+    private static string? lastItem;
     private static int colorDepth;
     private static int styleDepth;
     private static int wrapDepth;
@@ -43,7 +44,7 @@ public static class ImGui
 
     public static void BulletText(string text) => EmitText("- " + text);
 
-    /// <summary>Tooltips show only while an item is hovered, which never happens here: nothing is printed.</summary>
+    /// <summary>Tooltips show only while an item is hovered (here only a drag's drop target): nothing is printed.</summary>
     public static void SetTooltip(string text)
     {
     }
@@ -249,13 +250,15 @@ public static class ImGui
 
     // ---- Queries ----
 
-    public static bool IsItemHovered(ImGuiHoveredFlags flags = ImGuiHoveredFlags.None) => false;
+    /// <summary>Nothing is hovered, except the target item of a queued drag in the frame it is released.</summary>
+    public static bool IsItemHovered(ImGuiHoveredFlags flags = ImGuiHoveredFlags.None) => lastItem != null && ImGuiHost.IsDropTarget(lastItem);
 
-    public static bool IsItemActive() => false;
+    /// <summary>Only the item of a queued drag is active, in the frame it is held and moved.</summary>
+    public static bool IsItemActive() => lastItem != null && ImGuiHost.IsDragSource(lastItem);
 
-    public static bool IsMouseDragging(ImGuiMouseButton button, float lockThreshold = -1f) => false;
+    public static bool IsMouseDragging(ImGuiMouseButton button, float lockThreshold = -1f) => button == ImGuiMouseButton.Left && ImGuiHost.DragStage == 1;
 
-    public static bool IsMouseReleased(ImGuiMouseButton button) => false;
+    public static bool IsMouseReleased(ImGuiMouseButton button) => button == ImGuiMouseButton.Left && ImGuiHost.DragStage == 2;
 
     public static ImGuiIOPtr GetIO() => default;
 
@@ -337,6 +340,7 @@ public static class ImGui
         PopupIds.Clear();
         cursor = WindowPadding;
         sameLine = false;
+        lastItem = null;
     }
 
     /// <summary>Ends drawing a window: notes whatever was pushed or begun and not popped or ended.</summary>
@@ -369,6 +373,7 @@ public static class ImGui
     /// <summary>The label to print: the visible part, or the whole ID when nothing is visible.</summary>
     private static string Shown(string label)
     {
+        lastItem = label;
         var visible = ImGuiHost.VisibleLabel(label);
         return visible.Length > 0 ? visible : label;
     }
@@ -416,6 +421,7 @@ public static class ImGui
 
     private static void EmitText(string text)
     {
+        lastItem = null;
         if (string.IsNullOrWhiteSpace(text))
         {
             Advance();

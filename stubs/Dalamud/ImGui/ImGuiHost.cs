@@ -16,6 +16,10 @@ public static class ImGuiHost
     private static readonly List<(string Label, string? Text)> Inputs = [];
     private static readonly List<string> Notes = [];
     private static readonly HashSet<string> OpenPopups = new(StringComparer.Ordinal);
+    private static (string Source, string Target)? queuedDrag;
+    private static (string Source, string Target) drag;
+    private static bool dragSourceSeen;
+    private static bool dropTargetSeen;
 
     /// <summary>The clipboard: ImGui.SetClipboardText writes it, ImGui.GetClipboardText reads it.</summary>
     public static string Clipboard { get; set; } = string.Empty;
@@ -32,6 +36,12 @@ public static class ImGuiHost
     /// <summary>Like QueueInput for a typed "label text" line: the widget whose label starts the line takes the rest.</summary>
     public static void QueueInputLine(string line) => QueuedInputs.Add((line, null));
 
+    /// <summary>Over the next two frames, the item labelled <paramref name="source"/> is held and dragged, then the mouse is released over the item labelled <paramref name="target"/>.</summary>
+    public static void QueueDrag(string source, string target) => queuedDrag = (source, target);
+
+    /// <summary>1 in the frame a queued drag is held and moved, 2 in the frame it is released, else 0.</summary>
+    internal static int DragStage { get; private set; }
+
     /// <summary>Starts a frame: the queued clicks and inputs apply to it. A frame with none closes every open popup.</summary>
     public static void BeginFrame()
     {
@@ -40,18 +50,31 @@ public static class ImGuiHost
         Inputs.AddRange(QueuedInputs);
         QueuedClicks.Clear();
         QueuedInputs.Clear();
+        DragStage = DragStage == 1 ? 2 : 0;
+        if (DragStage == 0 && queuedDrag is { } queued)
+        {
+            (drag, queuedDrag, DragStage, dragSourceSeen, dropTargetSeen) = (queued, null, 1, false, false);
+        }
+
         if (Clicks.Count == 0 && Inputs.Count == 0) OpenPopups.Clear();
         ImGui.BeginDrawing(null);
         InFrame = true;
     }
 
-    /// <summary>Ends the frame: prints the host notes of the frame and one line per click or input nothing took.</summary>
+    /// <summary>Ends the frame: prints the host notes of the frame and one line per click, input or drag nothing took.</summary>
     public static void EndFrame()
     {
         ImGui.EndDrawing();
         foreach (var note in Notes) HostOutput.WriteLine(note);
         foreach (var label in Clicks) HostOutput.WriteLine($"[host] nothing to click: {label}");
         foreach (var (label, _) in Inputs) HostOutput.WriteLine($"[host] nothing to input: {label}");
+        if (DragStage == 1 && !dragSourceSeen)
+        {
+            HostOutput.WriteLine($"[host] nothing to drag: {drag.Source}");
+            DragStage = 0;
+        }
+
+        if (DragStage == 2 && !dropTargetSeen) HostOutput.WriteLine($"[host] nothing to drop on: {drag.Target}");
         Notes.Clear();
         Clicks.Clear();
         Inputs.Clear();
@@ -81,6 +104,8 @@ public static class ImGuiHost
         Inputs.Clear();
         Notes.Clear();
         OpenPopups.Clear();
+        queuedDrag = null;
+        DragStage = 0;
         InFrame = false;
         Clipboard = string.Empty;
         ImGui.ResetState();
@@ -110,6 +135,22 @@ public static class ImGuiHost
         if (index < 0) return false;
         Inputs.RemoveAt(index);
         return true;
+    }
+
+    /// <summary>True for the dragged item in the frame it is held and moved.</summary>
+    internal static bool IsDragSource(string label)
+    {
+        var source = DragStage == 1 && Matches(drag.Source, label);
+        dragSourceSeen |= source;
+        return source;
+    }
+
+    /// <summary>True for the target item in the frame the drag is released.</summary>
+    internal static bool IsDropTarget(string label)
+    {
+        var target = DragStage == 2 && Matches(drag.Target, label);
+        dropTargetSeen |= target;
+        return target;
     }
 
     /// <summary>Queues a "[host]" line printed at the end of the frame.</summary>

@@ -47,26 +47,29 @@ public sealed class PartyFinderSlot
     public IReadOnlyList<JobFlags> Accepting { get; }
 }
 
-/// <summary>The Party Finder categories; single bits, the bit position being the category's index in Recruit Members.</summary>
+/// <summary>
+/// The Party Finder categories; single bits, the bit position being the category's index in Recruit Members
+/// (index 0 is no category), as the PF Templates summary reads them.
+/// </summary>
 [Flags]
 public enum DutyCategory : uint
 {
     None = 0,
-    DutyRoulette = 1 << 0,
-    Dungeon = 1 << 1,
-    Guildhest = 1 << 2,
-    Trial = 1 << 3,
-    Raid = 1 << 4,
-    HighEndDuty = 1 << 5,
-    PvP = 1 << 6,
-    QuestBattles = 1 << 7,
-    Fates = 1 << 8,
-    TreasureHunt = 1 << 9,
-    TheHunt = 1 << 10,
-    GatheringForays = 1 << 11,
-    DeepDungeons = 1 << 12,
-    FieldOperations = 1 << 13,
-    VariantAndCriterion = 1 << 14,
+    DutyRoulette = 1 << 1,
+    Dungeon = 1 << 2,
+    Guildhest = 1 << 3,
+    Trial = 1 << 4,
+    Raid = 1 << 5,
+    HighEndDuty = 1 << 6,
+    PvP = 1 << 7,
+    GoldSaucer = 1 << 8,
+    Fates = 1 << 9,
+    TreasureHunt = 1 << 10,
+    TheHunt = 1 << 11,
+    GatheringForays = 1 << 12,
+    DeepDungeons = 1 << 13,
+    FieldOperations = 1 << 14,
+    VariantAndCriterion = 1 << 15,
 }
 
 [Flags]

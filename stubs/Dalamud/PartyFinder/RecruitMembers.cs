@@ -142,7 +142,7 @@ public static unsafe partial class PartyFinderBoard
             : 0;
 
     /// <summary>
-    /// The game's recruitment update: operation 12 selects the category with that index (its bit position),
+    /// The game's recruitment update: operation 12 selects the category with that index (its bit position, 0 none),
     /// operation 13 the duty at that index of the selected category (duties in row order) and publishes its id in
     /// ContentUI.LookupInfo.Id; an index out of range changes nothing.
     /// </summary>
@@ -152,9 +152,9 @@ public static unsafe partial class PartyFinderBoard
         try
         {
             if (operation == SelectCategoryOperation && index < 32 &&
-                Enum.IsDefined(typeof(DutyCategory), 1u << (int)index))
+                Enum.IsDefined(typeof(DutyCategory), index == 0 ? 0 : 1u << (int)index))
             {
-                agent->Recruitment.SelectedCategory = 1u << (int)index;
+                agent->Recruitment.SelectedCategory = index == 0 ? 0 : 1u << (int)index;
             }
             else if (operation == SelectDutyOperation)
             {
