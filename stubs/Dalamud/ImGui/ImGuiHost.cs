@@ -11,9 +11,9 @@ namespace HostStandIn;
 public static class ImGuiHost
 {
     private static readonly List<string> QueuedClicks = [];
-    private static readonly List<(string Label, string? Text)> QueuedInputs = [];
+    private static readonly List<string> QueuedInputs = [];
     private static readonly List<string> Clicks = [];
-    private static readonly List<(string Label, string? Text)> Inputs = [];
+    private static readonly List<string> Inputs = [];
     private static readonly List<string> Notes = [];
     private static readonly HashSet<string> OpenPopups = new(StringComparer.Ordinal);
     private static (string Source, string Target)? queuedDrag;
@@ -30,11 +30,8 @@ public static class ImGuiHost
     /// <summary>On the next frame, the first widget drawn whose full or visible label is <paramref name="label"/> is activated.</summary>
     public static void QueueClick(string label) => QueuedClicks.Add(label);
 
-    /// <summary>On the next frame, the first text/number/slider widget with that label takes <paramref name="text"/> and reports a change.</summary>
-    public static void QueueInput(string label, string text) => QueuedInputs.Add((label, text));
-
-    /// <summary>Like QueueInput for a typed "label text" line: the widget whose label starts the line takes the rest.</summary>
-    public static void QueueInputLine(string line) => QueuedInputs.Add((line, null));
+    /// <summary>On the next frame, the first text/number/slider widget whose label starts the typed "label text" line takes the rest and reports a change.</summary>
+    public static void QueueInputLine(string line) => QueuedInputs.Add(line);
 
     /// <summary>Over the next two frames, the item labelled <paramref name="source"/> is held and dragged, then the mouse is released over the item labelled <paramref name="target"/>.</summary>
     public static void QueueDrag(string source, string target) => queuedDrag = (source, target);
@@ -67,7 +64,7 @@ public static class ImGuiHost
         ImGui.EndDrawing();
         foreach (var note in Notes) HostOutput.WriteLine(note);
         foreach (var label in Clicks) HostOutput.WriteLine($"[host] nothing to click: {label}");
-        foreach (var (label, _) in Inputs) HostOutput.WriteLine($"[host] nothing to input: {label}");
+        foreach (var line in Inputs) HostOutput.WriteLine($"[host] nothing to input: {line}");
         if (DragStage == 1 && !dragSourceSeen)
         {
             HostOutput.WriteLine($"[host] nothing to drag: {drag.Source}");
@@ -79,20 +76,6 @@ public static class ImGuiHost
         Clicks.Clear();
         Inputs.Clear();
         InFrame = false;
-    }
-
-    /// <summary>Draws one frame: BeginFrame, <paramref name="draw"/>, EndFrame (for tests that draw without a WindowSystem).</summary>
-    public static void Frame(Action draw)
-    {
-        BeginFrame();
-        try
-        {
-            draw();
-        }
-        finally
-        {
-            EndFrame();
-        }
     }
 
     /// <summary>Forgets queued clicks and inputs, open popups, header states and the clipboard (for tests).</summary>
@@ -130,8 +113,8 @@ public static class ImGuiHost
     /// <summary>Takes the first queued input for this widget label, if any.</summary>
     internal static bool TakeInput(string label, out string text)
     {
-        var index = Inputs.FindIndex(input => input.Text == null ? LineText(input.Label, label) != null : Matches(input.Label, label));
-        text = index < 0 ? string.Empty : Inputs[index].Text ?? LineText(Inputs[index].Label, label)!;
+        var index = Inputs.FindIndex(line => LineText(line, label) != null);
+        text = index < 0 ? string.Empty : LineText(Inputs[index], label)!;
         if (index < 0) return false;
         Inputs.RemoveAt(index);
         return true;

@@ -51,16 +51,6 @@ public static unsafe partial class PartyFinderBoard
         }
     }
 
-    /// <summary>How many listings the board holds.</summary>
-    public static int ListingCount
-    {
-        get
-        {
-            lock (SyncRoot)
-                return Board.Count;
-        }
-    }
-
     internal static AgentLookingForGroup* Agent
     {
         get

@@ -34,9 +34,6 @@ public sealed class ClientStateStandIn : IClientState
 
     public ushort TerritoryType { get; private set; }
 
-    /// <summary>Whether a character is logged in (default true).</summary>
-    public bool IsLoggedIn { get; set; } = true;
-
     /// <summary>The player moves to that territory; raises TerritoryChanged.</summary>
     public void ChangeTerritory(ushort territoryId)
     {

@@ -50,7 +50,6 @@ public interface IClientState
 {
     event Action<ushort>? TerritoryChanged;
     ushort TerritoryType { get; }
-    bool IsLoggedIn { get; }
 }
 
 public interface ICondition
