@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Dalamud.Game;
 using Dalamud.Game.Command;
@@ -280,12 +281,14 @@ public sealed class Plugin : IDalamudPlugin
     private (string Text, bool Active)[] GetDtrParts(int gilMatches)
     {
         var searchMatches = PartyFinderSearchScanner?.GetMatches().Count ?? 0;
-        var parts = new System.Collections.Generic.List<(string, bool)>();
+        var activeLoot = ActiveLootDropCount;
+        var modules = EnabledModuleCount;
+        var parts = new List<(string, bool)>();
         if (Configuration.DtrShowLabel) parts.Add(("ZT", true));
         if (Configuration.DtrShowPartyFinderMatches) parts.Add(($"PF {gilMatches}", gilMatches > 0));
         if (Configuration.DtrShowPartyFinderSearchMatches) parts.Add(($"Search {searchMatches}", searchMatches > 0));
-        if (Configuration.DtrShowActiveLoot) parts.Add(($"Loot {ActiveLootDropCount}", ActiveLootDropCount > 0));
-        if (Configuration.DtrShowEnabledModules) parts.Add(($"Modules {EnabledModuleCount}", EnabledModuleCount > 0));
+        if (Configuration.DtrShowActiveLoot) parts.Add(($"Loot {activeLoot}", activeLoot > 0));
+        if (Configuration.DtrShowEnabledModules) parts.Add(($"Modules {modules}", modules > 0));
         // With every value hidden the entry still needs something to click.
         if (parts.Count == 0) parts.Add(("ZT", true));
         return parts.ToArray();
