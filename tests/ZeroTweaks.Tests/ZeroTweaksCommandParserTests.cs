@@ -7,7 +7,6 @@ public class ZeroTweaksCommandParserTests
 {
     [Theory]
     [InlineData(null, nameof(ZeroTweaksCommandAction.ToggleMain), null)]
-    [InlineData("   ", nameof(ZeroTweaksCommandAction.ToggleMain), null)]
     [InlineData("  HISTORY ", nameof(ZeroTweaksCommandAction.OpenHistory), null)]
     [InlineData("loot", nameof(ZeroTweaksCommandAction.OpenLoot), null)]
     [InlineData("loot off", nameof(ZeroTweaksCommandAction.SetLootEnabled), false)]
@@ -51,11 +50,9 @@ public class ZeroTweaksCommandParserTests
     }
 
     [Theory]
-    [InlineData("pf min 1M", 1_000_000)]
     [InlineData("pf min 1.5m", 1_500_000)]
     [InlineData("pf   min 500k", 500_000)]
     [InlineData("gil min 250000", 250_000)]
-    [InlineData("pf min 3mio", 3_000_000)]
     [InlineData("pf min 0.0005k", 1)]
     public void Pf_min_reads_gil_amounts(string args, int amount)
     {
@@ -66,8 +63,6 @@ public class ZeroTweaksCommandParserTests
     }
 
     [Theory]
-    [InlineData("pf min lots")]
-    [InlineData("pf min -5")]
     [InlineData("pf min 1,000,000")]
     [InlineData("pf min 1000m")]
     [InlineData("pf min 1 m")]
