@@ -143,9 +143,11 @@ public sealed class Plugin : IDalamudPlugin
         if (!ConfigurationTransferService.TryImport(json, Configuration, out status)) return false;
         LootTheme.Apply(Configuration.VisualTheme);
         ChatGptModule?.ReloadConfiguration();
-        // Mare copies its rules when it starts, so it is restarted to read the imported ones.
+        // Mare copies its rules when it starts, so it is restarted to read the imported ones, and
+        // is then told the territory the player is in.
         DisableMareModule();
         ApplyModuleFlags();
+        OnTerritoryChanged(ClientState.TerritoryType);
         PartyFinderSearchScanner?.RefreshConfiguration();
         return true;
     }

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using FFXIVClientStructs.FFXIV.Client.System.String;
 using FFXIVClientStructs.FFXIV.Client.UI;
 
@@ -19,8 +18,7 @@ internal static unsafe class MessageRelay
         }
         finally
         {
-            text->Dispose();
-            NativeMemory.Free(text);
+            text->Dtor(true);
         }
     }
 }

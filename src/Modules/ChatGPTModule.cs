@@ -154,10 +154,11 @@ namespace ZeroTweaks.Modules
                 }
 
                 // Splits the text into chat lines of at most 1000 characters, ending each at
-                // whitespace or the end of the text. A 2500-character reply with spaces becomes
-                // three or more chunks. "." does not match newlines, so text kept with line breaks
-                // is split at them as well.
-                var results = Regex.Matches(generatedContent, ".{1,1000}(\\s+|$)").Select(match => match.Value).ToArray();
+                // whitespace or the end of the text where there is any; a run of more than 1000
+                // characters without whitespace is cut every 1000 characters. A 2500-character
+                // reply with spaces becomes three or more chunks. "." does not match newlines, so
+                // text kept with line breaks is split at them as well.
+                var results = Regex.Matches(generatedContent, ".{1,1000}(\\s+|$)|.{1,1000}").Select(match => match.Value).ToArray();
 
                 if (this.configAdditionalInfo)
                 {

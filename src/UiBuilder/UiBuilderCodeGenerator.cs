@@ -123,6 +123,8 @@ public static class UiBuilderCodeGenerator
         builder.AppendLine("    {");
         AppendElement(builder, element, 0);
         builder.AppendLine("    }");
+        if (element.Kind == UiBuilderElementKind.MetricRow)
+            AppendMetricHelper(builder);
         return builder.ToString();
     }
 

@@ -17,6 +17,15 @@ public class LocalAiJobTests
             output += host.Run("wait 0.1");
 
         Assert.Contains("[chat] Ollama: You asked: \"What drops in this raid?\". System prompt: 9 characters. num_predict: 256.", output);
+
+        var run = string.Concat(Enumerable.Range(0, 150).Select(index => $"{index % 10}abcdefghi"));
+        output = host.Run("/gpt link " + run);
+        for (var attempt = 0; attempt < 100 && !output.Contains("num_predict"); attempt++)
+            output += host.Run("wait 0.1");
+
+        var chunks = output.Split('\n').Where(line => line.StartsWith("[chat] Ollama: ")).Select(line => line["[chat] Ollama: ".Length..]).ToList();
+        Assert.Contains(run, string.Concat(chunks));
+        Assert.All(chunks, chunk => Assert.InRange(chunk.Length, 1, 1000));
     }
 
     [Fact]

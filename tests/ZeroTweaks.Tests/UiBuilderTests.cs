@@ -104,6 +104,8 @@ public class UiBuilderTests
         Assert.Contains("DrawMetricChip(\"ITEMS\", \"3\", ThemeGold);", code);
         Assert.Contains("DrawMetricChip(\"VALUE\", \"7\", ThemeBlue);", code);
         Assert.Contains("private static void DrawMetricChip(string label, string value, Vector4 color)", code);
+        Assert.Contains("private static void DrawMetricChip(string label, string value, Vector4 color)",
+            UiBuilderCodeGenerator.GenerateComponent(project, project.Elements[0]));
 
         // A styled element without a theme gets the colour fields but keeps the default window style.
         var plain = new UiBuilderProject { Elements = [new() { Kind = UiBuilderElementKind.StatusBadge, Label = "LIVE", Accent = UiBuilderAccent.Green }] };

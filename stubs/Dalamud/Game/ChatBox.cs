@@ -6,7 +6,7 @@ using FFXIVClientStructs.FFXIV.Client.System.String;
 
 namespace FFXIVClientStructs.FFXIV.Client.System.String
 {
-    public unsafe struct Utf8String : IDisposable
+    public unsafe struct Utf8String
     {
         public byte* StringPtr;
         public long Length;
@@ -30,11 +30,13 @@ namespace FFXIVClientStructs.FFXIV.Client.System.String
         public override string ToString() =>
             StringPtr == null ? string.Empty : Encoding.UTF8.GetString(StringPtr, (int)Length);
 
-        public void Dispose()
+        /// <summary>Releases the text and, with <paramref name="free"/>, the string itself that FromString allocated.</summary>
+        public void Dtor(bool free)
         {
             if (StringPtr != null) NativeMemory.Free(StringPtr);
             StringPtr = null;
             Length = 0;
+            if (free) fixed (Utf8String* self = &this) NativeMemory.Free(self);
         }
     }
 }
@@ -49,7 +51,7 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
             instance != null ? instance : instance = (UIModule*)NativeMemory.AllocZeroed(1);
 
         /// <summary>Sends a line to the chat box as if the player typed it.</summary>
-        public void ProcessChatBoxEntry(Utf8String* message, nint a4 = 0, bool saveToHistory = false) =>
+        public void ProcessChatBoxEntry(Utf8String* message) =>
             HostStandIn.HostOutput.WriteLine($"[chatbox] {message->ToString()}");
     }
 }
