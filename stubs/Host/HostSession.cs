@@ -116,6 +116,10 @@ public sealed class HostSession : IDisposable
             case "recruit":
                 PartyFinderBoard.Recruit(parts[0], rest[(parts[0].Length)..].Trim());
                 break;
+            case "installer" when rest is "open" or "settings":
+                if (rest == "open") pluginInterface.OpenMainUi();
+                else pluginInterface.OpenConfigUi();
+                break;
             case "dtr":
                 if (!dtrBar.Click(rest == "rightclick")) HostOutput.WriteLine("[host] no status-bar entry to click");
                 break;

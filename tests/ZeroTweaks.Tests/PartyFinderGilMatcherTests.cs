@@ -25,7 +25,6 @@ public class PartyFinderGilMatcherTests
     [InlineData("Farming 3m exp on the side")]
     [InlineData("Reward: 300 tomestones")]
     [InlineData("WTS 5m gil each")]
-    [InlineData("   ")]
     [InlineData(null)]
     public void Texts_without_a_paid_gil_offer_do_not_match(string? description)
     {

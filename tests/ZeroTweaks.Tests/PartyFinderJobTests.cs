@@ -53,6 +53,8 @@ public class PartyFinderJobTests
         var scanner = host.Session.Plugin.PartyFinderSearchScanner!;
         var expected = listings.Select(listing => (ulong)listing["id"]).Where(id => id % 3 != 0).Order().ToArray();
         Assert.Equal(expected, scanner.GetMatches().Select(match => match.ListingId).Order());
+        Assert.Equal(listings.Select(listing => (ulong)listing["id"]).Where(id => id % 3 == 0).Order(),
+            scanner.GetRecentRejections().Select(rejection => rejection.ListingId).Order());
         Assert.All(scanner.GetRecentRejections(), rejection =>
             Assert.Equal("The configured jobs cannot be assigned to separate compatible open slots.", rejection.Reason));
 

@@ -15,6 +15,12 @@ public class PluginStartTests
         Assert.Contains("[chat error] [ZeroTweaks] Unknown command \"nonsense\"", output);
         Assert.Equal(ZeroTweaksVisualTheme.CrimsonNeon, host.Session.Plugin.Configuration.VisualTheme);
         Assert.Contains("\"VisualTheme\": 1", File.ReadAllText(Path.Combine(host.ConfigDirectory, "ZeroTweaks.json")));
+
+        // No browser opens here, so the Support button's failure is logged.
+        Assert.Contains("[log Warning] Could not open https://support.example/zerotweaks", host.Run("click Heart", "frame"));
+        Assert.Contains("Loot Roll Tracker (selected)", host.Run("click Loot Roll Tracker", "frame", "frame"));
+        Assert.DoesNotContain("==", host.Run("/zt", "frame"));
+        Assert.Contains("Dashboard (selected)", host.Run("installer settings", "frame"));
     }
 
     [Fact]

@@ -75,7 +75,7 @@ public struct WindowSizeConstraints
     public Vector2 MaximumSize { get; set; }
 }
 
-/// <summary>An extra icon button in a window's title bar (kept, not drawn here).</summary>
+/// <summary>An extra icon button in a window's title bar, drawn after the title as a button named after its icon.</summary>
 public sealed class TitleBarButton
 {
     public FontAwesomeIcon Icon { get; set; }
@@ -95,8 +95,6 @@ public sealed class WindowSystem
     {
     }
 
-    public IReadOnlyList<Window> Windows => windows;
-
     /// <summary>Adds a window; a second window with the same name is refused, as ImGui IDs must be unique.</summary>
     public void AddWindow(Window window)
     {
@@ -104,8 +102,6 @@ public sealed class WindowSystem
             throw new ArgumentException($"A window named {window.WindowName} is already added.", nameof(window));
         windows.Add(window);
     }
-
-    public void RemoveWindow(Window window) => windows.Remove(window);
 
     public void RemoveAllWindows() => windows.Clear();
 
@@ -150,6 +146,8 @@ public sealed class WindowSystem
         {
             window.PreDraw();
             HostOutput.WriteLine($"== {title} ==");
+            foreach (var button in window.TitleBarButtons)
+                if (ImGui.Button(button.Icon.ToString())) button.Click?.Invoke(ImGuiMouseButton.Left);
             window.Draw();
             window.PostDraw();
         }
