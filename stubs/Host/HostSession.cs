@@ -81,8 +81,7 @@ public sealed class HostSession : IDisposable
                 else ImGuiHost.Clipboard = rest;
                 break;
             case "player":
-                var player = rest.Split('@', 2);
-                objectTable.SetLocalPlayer(player[0].Trim(), player.Length > 1 ? player[1].Trim() : string.Empty);
+                objectTable.SetLocalPlayer(rest.Split('@', 2)[0].Trim());
                 break;
             case "party":
                 partyList.Set(Regex.Matches(rest, @"\s*([^@]+?)@(\S+?):(\d+)")

@@ -39,21 +39,7 @@ public abstract class Window
 
     public List<TitleBarButton> TitleBarButtons { get; set; } = [];
 
-    /// <summary>Whether the window system last saw it open (for OnOpen / OnClose).</summary>
-    internal bool WasOpen { get; set; }
-
     public void Toggle() => IsOpen = !IsOpen;
-
-    /// <summary>Checked each frame before drawing; false skips the window this frame.</summary>
-    public virtual bool DrawConditions() => true;
-
-    public virtual void OnOpen()
-    {
-    }
-
-    public virtual void OnClose()
-    {
-    }
 
     /// <summary>Called before the window begins (style pushes go here).</summary>
     public virtual void PreDraw()
@@ -106,7 +92,7 @@ public sealed class WindowSystem
     public void RemoveAllWindows() => windows.Clear();
 
     /// <summary>
-    /// Draws every open window (OnOpen/OnClose on a change, DrawConditions, PreDraw, Draw, PostDraw) and prints
+    /// Draws every open window (PreDraw, Draw, PostDraw) and prints
     /// it. Opens and ends an ImGuiHost frame itself when none is open.
     /// </summary>
     public void Draw()
@@ -126,19 +112,7 @@ public sealed class WindowSystem
 
     private static void DrawWindow(Window window)
     {
-        if (!window.IsOpen)
-        {
-            NoteClosed(window);
-            return;
-        }
-
-        if (!window.WasOpen)
-        {
-            window.WasOpen = true;
-            window.OnOpen();
-        }
-
-        if (!window.DrawConditions()) return;
+        if (!window.IsOpen) return;
 
         var title = ImGuiHost.VisibleLabel(window.WindowName);
         ImGui.BeginDrawing(window);
@@ -160,14 +134,5 @@ public sealed class WindowSystem
         {
             ImGui.EndDrawing();
         }
-
-        if (!window.IsOpen) NoteClosed(window);
-    }
-
-    private static void NoteClosed(Window window)
-    {
-        if (!window.WasOpen) return;
-        window.WasOpen = false;
-        window.OnClose();
     }
 }

@@ -28,14 +28,7 @@ namespace Lumina.Excel
     {
         private readonly SortedDictionary<uint, T> rows = new(rows.ToDictionary(row => row.RowId));
 
-        public int Count => rows.Count;
-
-        public bool HasRow(uint rowId) => rows.ContainsKey(rowId);
-
         public bool TryGetRow(uint rowId, out T row) => rows.TryGetValue(rowId, out row);
-
-        public T GetRow(uint rowId) =>
-            rows.TryGetValue(rowId, out T row) ? row : throw new ArgumentOutOfRangeException(nameof(rowId), $"{typeof(T).Name} has no row {rowId}.");
 
         public IEnumerator<T> GetEnumerator() => rows.Values.GetEnumerator();
 
@@ -45,8 +38,6 @@ namespace Lumina.Excel
     /// <summary>A reference to a row of another sheet; Value is the default row when there is none.</summary>
     public readonly record struct RowRef<T>(uint RowId) where T : struct, IExcelRow
     {
-        public bool IsValid => GameData.Sheet<T>().HasRow(RowId);
-
         public T Value => GameData.Sheet<T>().TryGetRow(RowId, out T row) ? row : default;
     }
 }

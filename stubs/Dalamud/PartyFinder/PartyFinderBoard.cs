@@ -38,9 +38,6 @@ public static unsafe partial class PartyFinderBoard
     /// <summary>Whether the game lets the Party Finder open (default true).</summary>
     public static bool Activatable { get; set; } = true;
 
-    /// <summary>The page the browser shows (1-based).</summary>
-    public static int CurrentPage => page;
-
     /// <summary>How many pages the board has (at least 1).</summary>
     public static int PageCount
     {

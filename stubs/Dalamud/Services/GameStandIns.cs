@@ -59,9 +59,7 @@ public sealed class PartyListStandIn : IPartyList
 {
     private List<IPartyMember> members = [];
 
-    public int Length => members.Count;
     public int Count => members.Count;
-    public IPartyMember? this[int index] => index >= 0 && index < members.Count ? members[index] : null;
 
     /// <summary>Replaces the party; worlds are found by name in the World sheet (0 when unknown), content ids are 1, 2, ...</summary>
     public void Set(IEnumerable<(string Name, string World, uint JobId)> party) =>
@@ -84,11 +82,10 @@ public sealed class ObjectTableStandIn : IObjectTable
 {
     public IPlayerCharacter? LocalPlayer { get; private set; }
 
-    /// <summary>Sets the local player (null name: nobody is logged in).</summary>
-    public void SetLocalPlayer(string? name, string world = "") =>
-        LocalPlayer = name == null ? null : new Player(name, new RowRef<World>(PartyListStandIn.WorldId(world)));
+    /// <summary>Sets the local player.</summary>
+    public void SetLocalPlayer(string name) => LocalPlayer = new Player(name);
 
-    private sealed record Player(SeString Name, RowRef<World> HomeWorld) : IPlayerCharacter;
+    private sealed record Player(SeString Name) : IPlayerCharacter;
 }
 
 /// <summary>The game's data sheets, from <see cref="GameData"/>.</summary>

@@ -4,8 +4,6 @@ namespace Dalamud.Game.Text
     /// <summary>The chat log kind; the game's raw numbers are cast to it (62 loot notice, 65 loot roll).</summary>
     public enum XivChatType : ushort
     {
-        None = 0,
-        Echo = 56,
     }
 }
 
@@ -25,7 +23,6 @@ namespace Dalamud.Game.ClientState.Conditions
 {
     public enum ConditionFlag
     {
-        None = 0,
         BoundByDuty = 34,
     }
 }
@@ -48,13 +45,10 @@ namespace Dalamud.Game.ClientState.Party
 namespace Dalamud.Game.ClientState.Objects.SubKinds
 {
     using Dalamud.Game.Text.SeStringHandling;
-    using Lumina.Excel;
-    using Lumina.Excel.Sheets;
 
     public interface IPlayerCharacter
     {
         SeString Name { get; }
-        RowRef<World> HomeWorld { get; }
     }
 }
 
@@ -99,10 +93,8 @@ namespace Dalamud.Game.Gui.Dtr
 
     public interface IDtrBarEntry
     {
-        string Title { get; }
         SeString? Text { get; set; }
         SeString? Tooltip { get; set; }
-        bool Shown { get; set; }
         Action<DtrInteractionEvent>? OnClick { get; set; }
         void Remove();
     }
@@ -112,11 +104,8 @@ namespace Dalamud.Interface.ImGuiNotification
 {
     public enum NotificationType
     {
-        None,
-        Success,
-        Warning,
-        Error,
-        Info,
+        Success = 1,
+        Warning = 2,
     }
 
     public sealed class Notification

@@ -11,7 +11,6 @@ namespace Dalamud.Plugin
     {
         IUiBuilder UiBuilder { get; }
         FileInfo AssemblyLocation { get; }
-        DirectoryInfo ConfigDirectory { get; }
         IPluginConfiguration? GetPluginConfig();
         void SavePluginConfig(IPluginConfiguration? configuration);
         string GetPluginConfigDirectory();

@@ -31,7 +31,7 @@ namespace Dalamud.Game.Text.SeStringHandling
 
         /// <summary>A chat link that opens a Party Finder listing; its text names the listing and its leader.</summary>
         public static SeString CreatePartyFinderLink(uint listingId, string recruiterName, bool isCrossWorld = false) =>
-            new(new PartyFinderPayload(listingId),
+            new(new PartyFinderPayload(),
                 new TextPayload($"[Party Finder listing {listingId} of {recruiterName}{(isCrossWorld ? ", cross-world" : "")}]"));
 
         public override string ToString() => TextValue;
@@ -45,10 +45,10 @@ namespace Dalamud.Game.Text.SeStringHandling
         public SeStringBuilder AddText(string text) => Add(new TextPayload(text));
 
         /// <summary>Starts text in one of the game's UI colours.</summary>
-        public SeStringBuilder AddUiForeground(ushort colorKey) => Add(new UIForegroundPayload(colorKey));
+        public SeStringBuilder AddUiForeground(ushort colorKey) => Add(new UIForegroundPayload());
 
         /// <summary>Ends the UI colour.</summary>
-        public SeStringBuilder AddUiForegroundOff() => Add(new UIForegroundPayload(0));
+        public SeStringBuilder AddUiForegroundOff() => Add(new UIForegroundPayload());
 
         public SeString Build() => new([.. built.Payloads]);
 
@@ -72,14 +72,12 @@ namespace Dalamud.Game.Text.SeStringHandling.Payloads
         public uint ItemId { get; } = itemId;
     }
 
-    /// <summary>A UI colour change (0 ends it).</summary>
-    public sealed class UIForegroundPayload(ushort colorKey) : Payload
+    /// <summary>A UI colour change.</summary>
+    public sealed class UIForegroundPayload : Payload
     {
-        public ushort ColorKey { get; } = colorKey;
     }
 
-    public sealed class PartyFinderPayload(uint listingId) : Payload
+    public sealed class PartyFinderPayload : Payload
     {
-        public uint ListingId { get; } = listingId;
     }
 }

@@ -16,8 +16,6 @@ public interface IPluginLog
 {
     void Debug(string messageTemplate, params object?[] values);
     void Debug(Exception? exception, string messageTemplate, params object?[] values);
-    void Information(string messageTemplate, params object?[] values);
-    void Information(Exception? exception, string messageTemplate, params object?[] values);
     void Warning(string messageTemplate, params object?[] values);
     void Warning(Exception? exception, string messageTemplate, params object?[] values);
     void Error(string messageTemplate, params object?[] values);
@@ -37,13 +35,10 @@ public interface IChatGui
     void Print(string message);
     void Print(SeString message);
     void PrintError(string message);
-    void PrintError(SeString message);
 }
 
 public interface IPartyList : IReadOnlyCollection<IPartyMember>
 {
-    int Length { get; }
-    IPartyMember? this[int index] { get; }
 }
 
 public interface IClientState

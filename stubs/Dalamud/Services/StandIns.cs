@@ -55,8 +55,6 @@ public sealed class PluginInterfaceStandIn(string configDirectory, string assemb
 
     public FileInfo AssemblyLocation => new(assemblyLocation);
 
-    public DirectoryInfo ConfigDirectory => new(GetPluginConfigDirectory());
-
     /// <summary>The saved configuration file.</summary>
     public string ConfigFile => Path.Combine(configDirectory, internalName + ".json");
 
@@ -117,20 +115,14 @@ public sealed class UiBuilderStandIn : IUiBuilder
     public void RaiseOpenConfigUi() => OpenConfigUi?.Invoke();
 }
 
-/// <summary>Prints "[log &lt;Level&gt;] message"; Debug only when <see cref="Verbose"/>.</summary>
+/// <summary>Prints "[log &lt;Level&gt;] message"; Debug lines are not printed.</summary>
 public sealed class LogStandIn : IPluginLog
 {
-    /// <summary>Whether Debug lines are printed.</summary>
-    public bool Verbose { get; set; }
-
     public void Debug(string messageTemplate, params object?[] values) => Debug(null, messageTemplate, values);
     public void Debug(Exception? exception, string messageTemplate, params object?[] values)
     {
-        if (Verbose) Write("Debug", exception, messageTemplate, values);
     }
 
-    public void Information(string messageTemplate, params object?[] values) => Write("Info", null, messageTemplate, values);
-    public void Information(Exception? exception, string messageTemplate, params object?[] values) => Write("Info", exception, messageTemplate, values);
     public void Warning(string messageTemplate, params object?[] values) => Write("Warning", null, messageTemplate, values);
     public void Warning(Exception? exception, string messageTemplate, params object?[] values) => Write("Warning", exception, messageTemplate, values);
     public void Error(string messageTemplate, params object?[] values) => Write("Error", null, messageTemplate, values);
@@ -226,7 +218,6 @@ public sealed class ChatGuiStandIn : IChatGui
     public void Print(string message) => Write("[chat]", message);
     public void Print(SeString message) => Write("[chat]", message.TextValue);
     public void PrintError(string message) => Write("[chat error]", message);
-    public void PrintError(SeString message) => Write("[chat error]", message.TextValue);
 
     /// <summary>A chat message of that log kind arrives; the longest item name it contains becomes an ItemPayload.</summary>
     public void Receive(int type, string text)
@@ -264,9 +255,6 @@ public sealed class CommandManagerStandIn : ICommandManager
 {
     private readonly Dictionary<string, CommandInfo> handlers = new(StringComparer.Ordinal);
 
-    /// <summary>The registered commands.</summary>
-    public IReadOnlyDictionary<string, CommandInfo> Commands => handlers;
-
     public bool AddHandler(string command, CommandInfo info) => handlers.TryAdd(command, info);
 
     public bool RemoveHandler(string command) => handlers.Remove(command);
@@ -300,27 +288,25 @@ public sealed class DtrBarStandIn : IDtrBar
     public IDtrBarEntry Get(string title, SeString? text = null)
     {
         if (!entries.TryGetValue(title, out DtrBarEntryStandIn? entry))
-            entries[title] = entry = new DtrBarEntryStandIn(title, () => entries.Remove(title));
+            entries[title] = entry = new DtrBarEntryStandIn(() => entries.Remove(title));
         if (text != null) entry.Text = text;
         return entry;
     }
 
-    /// <summary>The player clicks the first shown entry that takes clicks; false when there is none.</summary>
+    /// <summary>The player clicks the first entry that takes clicks; false when there is none.</summary>
     public bool Click(bool right)
     {
-        DtrBarEntryStandIn? entry = entries.Values.FirstOrDefault(entry => entry.Shown && entry.OnClick != null);
+        DtrBarEntryStandIn? entry = entries.Values.FirstOrDefault(entry => entry.OnClick != null);
         entry?.OnClick!(new DtrInteractionEvent { ClickType = right ? MouseClickType.Right : MouseClickType.Left });
         return entry != null;
     }
 
-    private sealed class DtrBarEntryStandIn(string title, Action remove) : IDtrBarEntry
+    private sealed class DtrBarEntryStandIn(Action remove) : IDtrBarEntry
     {
         private string printed = Hidden;
         private SeString? text;
-        private bool shown = true;
         private const string Hidden = "(hidden)";
 
-        public string Title => title;
         public SeString? Tooltip { get; set; }
         public Action<DtrInteractionEvent>? OnClick { get; set; }
 
@@ -328,12 +314,6 @@ public sealed class DtrBarStandIn : IDtrBar
         {
             get => text;
             set { text = value; Changed(); }
-        }
-
-        public bool Shown
-        {
-            get => shown;
-            set { shown = value; Changed(); }
         }
 
         public void Remove()
@@ -344,7 +324,7 @@ public sealed class DtrBarStandIn : IDtrBar
 
         private void Changed()
         {
-            string now = shown && !string.IsNullOrWhiteSpace(text?.TextValue) ? text.TextValue.Trim() : Hidden;
+            string now = !string.IsNullOrWhiteSpace(text?.TextValue) ? text.TextValue.Trim() : Hidden;
             if (now == printed) return;
             printed = now;
             HostOutput.WriteLine($"[dtr] {now}");
