@@ -551,10 +551,10 @@ internal sealed class PartyFinderFullScanCoordinator : IDisposable
         }
 
         var addon = PartyFinderPageAutomation.GetAddon();
-        // While transitioning, a missing window blocks the tick; in other phases DriveScan handles
-        // it.
+        // While transitioning, a missing window blocks the tick until the transition deadline; in
+        // other phases, and from then on, DriveScan handles it.
         if (addon is null || !addon->IsVisible)
-            return phase != ScanPhase.TransitioningPage;
+            return phase != ScanPhase.TransitioningPage || now >= deadline;
 
         if (!PartyFinderPageAutomation.TryGetCurrentPage(addon, out var pageNumber))
         {

@@ -109,6 +109,9 @@ public sealed class HostSession : IDisposable
             case "pf" when parts.Length > 0 && parts[0] == "file":
                 PartyFinderBoard.LoadFile(rest[5..].Trim());
                 break;
+            case "pf" when rest == "close":
+                PartyFinderBoard.Hide();
+                break;
             case "pf":
                 PartyFinderBoard.ReceiveOne(rest);
                 break;

@@ -70,6 +70,30 @@ public class PartyFinderJobTests
         Assert.Equal(expected.Length - 1, scanner.GetMatches().Count);
     }
 
+    [Fact]
+    public void A_scan_whose_window_the_player_closes_while_the_next_page_loads_stops_at_the_page_deadline()
+    {
+        using var host = new HostRun();
+        var board = WriteBoard(host, Listings(55, []));
+        host.Run("/zt search on", $"pf file {board}", "/zt search", "frame", "click Search all PF results", "frame");
+        var status = host.Session.Plugin.PartyFinderSearchScanner!.GetFullScanStatus;
+        void WaitFor(string text)
+        {
+            for (var waited = 0; !status().Message.Contains(text) && waited < 600; waited++)
+                host.Run("wait 0.1");
+        }
+
+        // The board shrinks to one page before Next is clicked, so page 2 never arrives; then the window is closed.
+        WaitFor("Checking for another page");
+        WriteBoard(host, Listings(10, []));
+        host.Run($"pf file {board}");
+        WaitFor("Loading page 2");
+        host.Run("pf close");
+        WaitFor("closed during the search");
+        Assert.False(status().IsRunning);
+        Assert.Equal("The native Party Finder window was closed during the search. Existing results were kept.", status().Message);
+    }
+
     /// <summary>Listings 1001 on, seven of eight slots taken, with the given descriptions by index.</summary>
     private static List<Dictionary<string, object>> Listings(int count, Dictionary<int, string> descriptions) =>
         Enumerable.Range(0, count).Select(index => new Dictionary<string, object>

@@ -142,7 +142,8 @@ public static unsafe partial class PartyFinderBoard
         SendPage();
     }
 
-    internal static void Hide()
+    /// <summary>Closes the browser and the editor (the agent's Hide, or the player closing the window).</summary>
+    public static void Hide()
     {
         EnsureMemory();
         CloseEditor();
