@@ -62,7 +62,8 @@ public sealed class RollWindow : Window
     public override void PreDraw()
     {
         // A pending size request is applied with ImGuiCond.Always for exactly one frame; the next
-        // frame switches back to None so the user can resize freely again.
+        // frame switches back to FirstUseEver (None would act as Always) so the user can resize
+        // freely again.
         if (requestedWindowSize.HasValue)
         {
             Size = requestedWindowSize.Value;
@@ -71,7 +72,7 @@ public sealed class RollWindow : Window
         }
         else if (SizeCondition == ImGuiCond.Always)
         {
-            SizeCondition = ImGuiCond.None;
+            SizeCondition = ImGuiCond.FirstUseEver;
         }
 
         var baseOpacity = Math.Clamp(configuration.LootWindowOpacity, 0.45f, 1f);
