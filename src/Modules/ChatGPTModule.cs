@@ -148,9 +148,9 @@ namespace ZeroTweaks.Modules
 
                 if (this.configLineBreaks)
                 {
-                    // Line breaks are dropped rather than replaced with spaces, so words on either
-                    // side of a break run together.
-                    generatedContent = generatedContent.Replace("\r", "").Replace("\n", "");
+                    // Each line break becomes a space, so words on either side of a break stay
+                    // apart.
+                    generatedContent = generatedContent.Replace("\r", "").Replace("\n", " ");
                 }
 
                 // Splits the text into chat lines of at most 1000 characters, ending each at

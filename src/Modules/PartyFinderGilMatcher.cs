@@ -123,11 +123,13 @@ internal static class PartyFinderGilMatcher
             normalizedAmount = normalizedAmount.Replace(',', '.');
         }
 
+        // An amount past long's range is rejected here, before multiplying it could overflow.
         if (!decimal.TryParse(
             normalizedAmount,
             NumberStyles.AllowDecimalPoint,
             CultureInfo.InvariantCulture,
-            out var baseAmount))
+            out var baseAmount) ||
+            baseAmount > long.MaxValue)
         {
             return false;
         }

@@ -92,21 +92,21 @@ public sealed class PartyFinderSearchOptions
     }
 
     /// <summary>
-    /// Deep copy: every list is copied into a new list, so edits to the clone leave this instance
-    /// unchanged.
+    /// Deep copy: every list is copied into a new list (a null list gives an empty one), so edits
+    /// to the clone leave this instance unchanged.
     /// </summary>
     public PartyFinderSearchOptions Clone()
         => new()
         {
             JobSource = JobSource,
-            ManualJobIds = [.. ManualJobIds],
+            ManualJobIds = [.. ManualJobIds ?? []],
             PartyMode = PartyMode,
             AreaMode = AreaMode,
-            AllowedCategories = [.. AllowedCategories],
-            AllowedDutyIds = [.. AllowedDutyIds],
-            AllowedObjectives = [.. AllowedObjectives],
-            AllowedCompletionStatuses = [.. AllowedCompletionStatuses],
-            AllowedLootRules = [.. AllowedLootRules],
+            AllowedCategories = [.. AllowedCategories ?? []],
+            AllowedDutyIds = [.. AllowedDutyIds ?? []],
+            AllowedObjectives = [.. AllowedObjectives ?? []],
+            AllowedCompletionStatuses = [.. AllowedCompletionStatuses ?? []],
+            AllowedLootRules = [.. AllowedLootRules ?? []],
             UnrestrictedParty = UnrestrictedParty,
             MinimumItemLevelSync = MinimumItemLevelSync,
             SilenceEcho = SilenceEcho,
