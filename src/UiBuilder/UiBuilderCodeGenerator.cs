@@ -403,7 +403,9 @@ public static class UiBuilderCodeGenerator
             .Append("\", new Vector2(0, ").Append(height.ToString(CultureInfo.InvariantCulture)).AppendLine("), false, ImGuiWindowFlags.NoScrollbar);");
         builder.Append("            ImGui.TextColored(ThemeText, \"").Append(Escape(element.Label)).AppendLine("\");");
         // Places the value about 150 px from the right edge, but never closer than 8 px after the
-        // label, so long labels are not overlapped.
+        // label, so long labels are not overlapped; the first SameLine brings the cursor back
+        // beside the label, where its X is read.
+        builder.AppendLine("            ImGui.SameLine();");
         builder.AppendLine("            ImGui.SameLine(Math.Max(");
         builder.AppendLine("                ImGui.GetCursorPosX() + 8,");
         builder.AppendLine("                ImGui.GetWindowContentRegionMax().X - 150));");

@@ -1095,7 +1095,9 @@ public sealed class UiBuilderWindow : Window
         {
             ImGui.TextColored(GetPreviewTextColor(drawingTheme), element.Label);
             // The right-hand status is placed about 150 px from the content edge, but never closer
-            // than 8 px after the label, so the two texts do not overlap on narrow widths.
+            // than 8 px after the label, so the two texts do not overlap on narrow widths. The
+            // first SameLine brings the cursor back beside the label, where its X is read.
+            ImGui.SameLine();
             ImGui.SameLine(Math.Max(ImGui.GetCursorPosX() + 8, ImGui.GetWindowContentRegionMax().X - 150));
             ImGui.TextColored(GetAccentColor(element.Accent), element.StringValue);
         }
