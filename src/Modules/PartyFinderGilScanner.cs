@@ -37,7 +37,7 @@ public sealed class PartyFinderGilScanner : IDisposable
     /// aborts.
     /// </summary>
     private readonly Dictionary<ulong, GilPartyFinderListing> fullScanMatches = new();
-    private DateTimeOffset nextBatchCheckAt;
+    private DateTimeOffset nextFrameworkCheckAt;
     private bool participatingInFullScan;
     private bool disposed;
 
@@ -175,10 +175,10 @@ public sealed class PartyFinderGilScanner : IDisposable
     private void OnFrameworkUpdate(IFramework frameworkInstance)
     {
         var now = DateTimeOffset.UtcNow;
-        if (disposed || now < nextBatchCheckAt)
+        if (disposed || now < nextFrameworkCheckAt)
             return;
         // Expiry sweeps run at most every 200 ms rather than on every frame.
-        nextBatchCheckAt = now.AddMilliseconds(200);
+        nextFrameworkCheckAt = now.AddMilliseconds(200);
 
         lock (syncRoot)
         {

@@ -415,7 +415,7 @@ public sealed class PartyFinderSearchScanner : IDisposable
                 .Select(slot => slot.Accepting.Aggregate(0UL, (mask, job) => mask | (ulong)job))
                 .ToArray();
             var canFill = slotMasks.Where(mask => mask != 0).ToArray();
-            var textJobs = listing.RawJobsPresent
+            var jobsPresent = listing.RawJobsPresent
                 .Where(jobId => jobId > 0)
                 .Select(jobId => (uint)jobId)
                 .Distinct()
@@ -436,7 +436,7 @@ public sealed class PartyFinderSearchScanner : IDisposable
                 (uint)listing.RawDuty,
                 (PartyFinderSearchObjective)listing.Objective,
                 (PartyFinderSearchCompletionStatus)listing.Conditions,
-                textJobs,
+                jobsPresent,
                 onePlayerPerJob,
                 (PartyFinderSearchLootRule)listing.LootRules,
                 (PartyFinderSearchDutyFinderSetting)listing.DutyFinderSettings);
@@ -462,7 +462,7 @@ public sealed class PartyFinderSearchScanner : IDisposable
                 eventArgs,
                 slots,
                 slotMasks,
-                textJobs,
+                jobsPresent,
                 onePlayerPerJob,
                 capacity,
                 openSlots);

@@ -655,12 +655,12 @@ public sealed class Roll : IDisposable {
                 // The drop counts as all passed when every recorded roll is a pass, or when inside
                 // a duty every snapshot member appears in LotCastMembers and nobody rolled
                 // anything but a pass. Otherwise the vanished item counts as unclaimed.
-                bool unopenedPartyLoot = drop.PendingRolls.Count > 0
+                bool allRollsPassed = drop.PendingRolls.Count > 0
                     && drop.PendingRolls.All(roll => roll.RollType.Equals("Pass", StringComparison.OrdinalIgnoreCase));
-                bool acknowledgedNothing = drop.PendingRolls.Any(roll => !roll.RollType.Equals("Pass", StringComparison.OrdinalIgnoreCase));
-                bool everyonePassed = drop.PartySnapshot.Count > 0 && drop.PartySnapshot.All(member => drop.LotCastMembers.Contains(member));
-                bool equivalentFourManPass = condition[ConditionFlag.BoundByDuty] && everyonePassed && !acknowledgedNothing;
-                LootResolution resolution = unopenedPartyLoot || equivalentFourManPass
+                bool someoneRolled = drop.PendingRolls.Any(roll => !roll.RollType.Equals("Pass", StringComparison.OrdinalIgnoreCase));
+                bool everyoneCastLots = drop.PartySnapshot.Count > 0 && drop.PartySnapshot.All(member => drop.LotCastMembers.Contains(member));
+                bool everyonePassedInDuty = condition[ConditionFlag.BoundByDuty] && everyoneCastLots && !someoneRolled;
+                LootResolution resolution = allRollsPassed || everyonePassedInDuty
                     ? LootResolution.AllPassed
                     : LootResolution.Unclaimed;
                 ResolveDrop(drop, resolution, null, now);

@@ -78,14 +78,12 @@ public sealed class RollWindow : Window
         var baseOpacity = Math.Clamp(configuration.LootWindowOpacity, 0.45f, 1f);
         var shouldFade = configuration.LootWindowAdaptiveOpacity && !IsFocused;
 
-        // Despite its name, this is true when the title bar is shown: the setting clears
-        // NoTitleBar when on and sets it when off.
-        var chromeless = configuration.LootWindowShowTitleBar;
+        var showTitleBar = configuration.LootWindowShowTitleBar;
         // In Live view with no drops the window drops its background and blur so the empty tracker
         // is invisible, while the toolbar still draws.
         var shouldHide = viewMode == ViewMode.Live && liveDrops.Count == 0;
 
-        if (chromeless)
+        if (showTitleBar)
             Flags &= ~ImGuiWindowFlags.NoTitleBar;
         else
             Flags |= ImGuiWindowFlags.NoTitleBar;
@@ -1146,12 +1144,12 @@ public sealed class RollWindow : Window
                      .ThenByDescending(roll => GetRollPriority(roll.RollType))
                      .ThenByDescending(roll => roll.RollValue))
         {
-            var winner2 = roll.PlayerName.Equals(drop.WinnerName, StringComparison.Ordinal);
+            var isWinner = roll.PlayerName.Equals(drop.WinnerName, StringComparison.Ordinal);
             ImGui.Bullet();
             ImGui.SameLine();
-            var color = winner2 ? LootTheme.Gold : GetRollColor(roll.RollType);
+            var color = isWinner ? LootTheme.Gold : GetRollColor(roll.RollType);
             ImGui.TextColored(color,
-                $"{roll.PlayerName}: {FormatRoll(roll.RollType, roll.RollValue)}{(winner2 ? " • WINNER" : string.Empty)}");
+                $"{roll.PlayerName}: {FormatRoll(roll.RollType, roll.RollValue)}{(isWinner ? " • WINNER" : string.Empty)}");
             if (roll.PassSource == PassSource.Inferred && ImGui.IsItemHovered())
                 ImGui.SetTooltip("Pass inferred because no roll result was reported.");
         }
