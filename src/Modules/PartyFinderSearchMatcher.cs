@@ -38,7 +38,7 @@ internal static class PartyFinderSearchMatcher
         // Minutes are compared as seconds; for example a 5-minute minimum needs RemainingSeconds
         // of at least 300.
         if (candidate.RemainingSeconds < options.MinimumRemainingMinutes * 60)
-            return Reject($"The remaining-time filter was not met.", out matchingMembers, out decisionReason);
+            return Reject("The remaining-time filter was not met.", out matchingMembers, out decisionReason);
 
         // A limit of zero disables that bound, so 0/0 accepts any item level.
         if (options.MinimumItemLevelRequirement > 0 && candidate.MinimumItemLevel < options.MinimumItemLevelRequirement)

@@ -13,7 +13,7 @@ using ZeroTweaks.Modules;
 
 namespace ZeroTweaks.Windows;
 
-public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
+public sealed class MainWindow : Window, IDisposable
 {
     private readonly Plugin plugin;
     /// <summary>
@@ -549,7 +549,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     "Copy all settings as JSON or restore them from clipboard. Imports and migrations create a local backup first.",
                     LootTheme.Success);
 
-                if (LootUi.PrimaryButton("Copy config JSON", default))
+                if (LootUi.PrimaryButton("Copy config JSON"))
                 {
                     ImGui.SetClipboardText(
                         ConfigurationTransferService.Export(plugin.Configuration));
@@ -557,7 +557,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                 }
 
                 ImGui.SameLine();
-                if (LootUi.GoldButton("Import from clipboard", default))
+                if (LootUi.GoldButton("Import from clipboard"))
                 {
                     // The import writes its result text straight into the status field through the
                     // out parameter.
@@ -680,16 +680,16 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     "Jump directly to the tools you use most.",
                     LootTheme.Gold);
 
-                if (LootUi.PrimaryButton("Loot Live Window", default))
+                if (LootUi.PrimaryButton("Loot Live Window"))
                     plugin.OpenLootLiveWindow();
                 ImGui.SameLine();
                 if (ImGui.Button("PF Templates"))
                     plugin.OpenPartyFinderTemplates();
                 ImGui.SameLine();
-                if (LootUi.GoldButton("Open History", default))
+                if (LootUi.GoldButton("Open History"))
                     plugin.OpenLootHistory();
 
-                if (LootUi.GoldButton("Party Finder Search", default))
+                if (LootUi.GoldButton("Party Finder Search"))
                     plugin.OpenPartyFinderSearch();
                 ImGui.SameLine();
                 if (ImGui.Button("Open UI Builder"))
@@ -863,10 +863,10 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     "History remains local and is grouped by duty.",
                     LootTheme.Gold);
 
-                if (LootUi.GoldButton("Open Live Window", default))
+                if (LootUi.GoldButton("Open Live Window"))
                     plugin.OpenLootLiveWindow();
                 ImGui.SameLine();
-                if (LootUi.PrimaryButton("Open Test View", default))
+                if (LootUi.PrimaryButton("Open Test View"))
                     plugin.OpenLootRollDemo();
                 ImGui.SameLine();
                 if (ImGui.Button("Open History"))
@@ -973,8 +973,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     if (fullScanStatus?.IsRunning != true)
                     {
                         if (LootUi.PrimaryButton(
-                            "Search all PF results##PartyFinderGil",
-                            default))
+                            "Search all PF results##PartyFinderGil"))
                         {
                             scanner.StartFullSearch(out _);
                         }
@@ -1126,7 +1125,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
 
                 if (plugin.PartyFinderGilScanner != null)
                 {
-                    if (LootUi.PrimaryButton("Add Test Match", default))
+                    if (LootUi.PrimaryButton("Add Test Match"))
                         plugin.PartyFinderGilScanner.AddDemoMatch();
                     ImGui.SameLine();
                     if (ImGui.Button("Clear Results"))
@@ -1198,8 +1197,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
         if (hasOpenTarget)
         {
             if (LootUi.GoldButton(
-                $"Open Listing##PartyFinderLink{match.ListingId}",
-                default))
+                $"Open Listing##PartyFinderLink{match.ListingId}"))
             {
                 // A failed open gives a warning notification instead of an exception.
                 var opened = openMode == PartyFinderListingOpenMode.Direct
@@ -1291,8 +1289,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     if (fullScanStatus?.IsRunning != true)
                     {
                         if (LootUi.PrimaryButton(
-                            "Search all PF results##PFSearch",
-                            default))
+                            "Search all PF results##PFSearch"))
                         {
                             scanner.StartFullSearch(out _);
                         }
@@ -1390,7 +1387,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     return;
                 }
 
-                if (LootUi.GoldButton("Add job##PFSearchManual", default))
+                if (LootUi.GoldButton("Add job##PFSearchManual"))
                 {
                     // A new manual row starts with a fixed job ID and can then be changed through
                     // its combo.
@@ -1791,7 +1788,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
 
             if (plugin.PartyFinderSearchScanner != null)
             {
-                if (LootUi.PrimaryButton("Add Test Match##PFSearch", default))
+                if (LootUi.PrimaryButton("Add Test Match##PFSearch"))
                     plugin.PartyFinderSearchScanner.AddDemoMatch();
                 ImGui.SameLine();
                 if (ImGui.Button("Clear Results##PFSearch"))
@@ -1859,7 +1856,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     ref newPartyFinderSearchPresetName,
                     80);
                 ImGui.SameLine();
-                if (LootUi.GoldButton("Save current search##PFSearch", default))
+                if (LootUi.GoldButton("Save current search##PFSearch"))
                 {
                     // The preset stores a clone, so later edits to the live search options do not
                     // change the saved preset.
@@ -1894,8 +1891,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                             80);
                         ImGui.SameLine();
                         if (LootUi.GoldButton(
-                            $"Save##PFSearchPresetEdit{preset.Id}",
-                            default))
+                            $"Save##PFSearchPresetEdit{preset.Id}"))
                         {
                             preset.Name = editingPartyFinderSearchPresetName;
                             preset.Normalize();
@@ -1922,8 +1918,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                     }
 
                     if (LootUi.PrimaryButton(
-                        $"Load##PFSearchPreset{preset.Id}",
-                        default))
+                        $"Load##PFSearchPreset{preset.Id}"))
                     {
                         // Loading copies the values into the existing options object, which is
                         // also the instance that the page's closures captured. The scanner is then
@@ -2012,7 +2007,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                         : "Only checked categories are accepted.",
                     LootTheme.Need);
 
-                if (LootUi.GoldButton("Use all categories##PFSearch", default))
+                if (LootUi.GoldButton("Use all categories##PFSearch"))
                 {
                     options.AllowedCategories.Clear();
                     plugin.Configuration.Save();
@@ -2109,7 +2104,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                 }
 
                 ImGui.SameLine();
-                if (LootUi.GoldButton("Use all duties##PFSearch", default))
+                if (LootUi.GoldButton("Use all duties##PFSearch"))
                 {
                     options.AllowedDutyIds.Clear();
                     plugin.Configuration.Save();
@@ -2423,8 +2418,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
         }
 
         if (!LootUi.GoldButton(
-            $"Open Listing##PFSearch{match.ListingId}",
-            default)) return;
+            $"Open Listing##PFSearch{match.ListingId}")) return;
 
         var opened = openMode == PartyFinderListingOpenMode.Direct
             ? plugin.PartyFinderSearchScanner.OpenListingDirectly(match)
@@ -2617,8 +2611,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                 // status text is overwritten even when the capture fails, so the user sees the
                 // reason. The name field resets only after a successful add.
                 if (LootUi.GoldButton(
-                    "Capture Current PF Setup",
-                    default) &&
+                    "Capture Current PF Setup") &&
                     plugin.PartyFinderTemplateService.TryCapture(
                         newPartyFinderTemplateName,
                         out var capturedTemplate,
@@ -2699,7 +2692,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                             ref editingPartyFinderTemplateDescription,
                             192,
                             new Vector2(-1, 62));
-                        if (LootUi.GoldButton("Save Edit", default))
+                        if (LootUi.GoldButton("Save Edit"))
                         {
                             template.Name = editingPartyFinderTemplateName;
                             // The description is cut to 191 UTF-8 bytes, while the input box
@@ -2747,8 +2740,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                             "Legacy capture: open Recruit Members and use Update from Current once to store the exact duty and role/class slots.");
                     }
                     if (LootUi.PrimaryButton(
-                        "Load into Recruit Editor",
-                        default))
+                        "Load into Recruit Editor"))
                     {
                         plugin.PartyFinderTemplateService.TryApplyAndOpen(
                             template,
@@ -2970,7 +2962,7 @@ public sealed class MainWindow : Dalamud.Interface.Windowing.Window, IDisposable
                 "Separate workspace",
                 "The builder opens in its own resizable window.",
                 LootTheme.Gold);
-            if (LootUi.GoldButton("Open UI Builder", default))
+            if (LootUi.GoldButton("Open UI Builder"))
                 plugin.OpenUiBuilder();
         }, LootTheme.Gold, true);
     }

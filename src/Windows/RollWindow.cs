@@ -849,7 +849,7 @@ public sealed class RollWindow : Window
             var startY = ImGui.GetCursorPosY();
             var textY = startY + Math.Max(0f, (31f - ImGui.GetTextLineHeight()) / 2f);
             // The bar sits 12 px below the row top, apart from the centred text line.
-            var barY = startY + Math.Max(0f, 12f);
+            var barY = startY + 12f;
             var left = ImGui.GetWindowContentRegionMin().X;
             var right = ImGui.GetWindowContentRegionMax().X;
             const float valueColumnWidth = 112f;
