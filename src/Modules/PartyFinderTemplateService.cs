@@ -99,13 +99,13 @@ namespace ZeroTweaks.Modules
     /// </summary>
     internal sealed unsafe partial class PartyFinderTemplateService : IDisposable
     {
-        private const int MaximumCommentBytes = 191;
+        internal const int MaximumCommentBytes = 191;
         private const int SlotCount = 48;
         private const int RecruitMembersCallback = 14;
         private const int CancelCriteriaCallback = 1;
         private const int SelectCategoryOperation = 12;
         private const int SelectDutyOperation = 13;
-        private const int CurrentCaptureVersion = 2;
+        internal const int CurrentCaptureVersion = 2;
         private const int MaximumDutyListEntries = 512;
         private const string RecruitmentUpdateSignature =
             "48 89 5C 24 ?? 55 56 57 41 54 41 55 41 56 41 57 48 8D AC 24 ?? ?? ?? ?? B8 ?? ?? ?? ?? E8 ?? ?? ?? ?? 48 2B E0 48 8B 05 ?? ?? ?? ?? 48 33 C4 48 89 85 ?? ?? ?? ?? 48 8B D9";

@@ -2698,7 +2698,7 @@ public sealed class MainWindow : Window, IDisposable
                             // The description is cut to 191 UTF-8 bytes, while the input box
                             // allows 192. This leaves one byte inside the same 192-byte limit.
                             template.Comment = PartyFinderTemplateService.TrimUtf8(
-                                editingPartyFinderTemplateDescription, 191);
+                                editingPartyFinderTemplateDescription, PartyFinderTemplateService.MaximumCommentBytes);
                             template.Normalize();
                             plugin.Configuration.Save();
                             editingPartyFinderTemplateId = null;
@@ -2733,7 +2733,7 @@ public sealed class MainWindow : Window, IDisposable
                         GetPartyFinderTemplateSummary(template));
                     // Templates with a capture version below 2 get a hint to capture them again.
                     // Loading is still offered for them.
-                    if (template.NativeCaptureVersion < 2)
+                    if (template.NativeCaptureVersion < PartyFinderTemplateService.CurrentCaptureVersion)
                     {
                         ImGui.TextColored(
                             LootTheme.Waiting,

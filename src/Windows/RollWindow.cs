@@ -1117,7 +1117,7 @@ public sealed class RollWindow : Window
                 Description = drop.Description
             },
             OpenedAt = drop.OpenedAt ?? drop.CompletedAt,
-            ExpiresAt = (drop.OpenedAt ?? drop.CompletedAt).AddMinutes(5),
+            ExpiresAt = (drop.OpenedAt ?? drop.CompletedAt).AddSeconds(LootDurationSeconds),
             HasReliableOpenedAt = drop.OpenedAt is not null,
             Phase = LootDropPhase.Resolved,
             Resolution = drop.Resolution,
