@@ -15,8 +15,8 @@ public sealed class UiBuilderPreviewWindow : Window
     public UiBuilderPreviewWindow(UiBuilderWindow owner)
         : base("UI Builder Preview###ZeroTweaksUiBuilderPreview")
     {
-        // Fixed floor used until a project supplies its own minimum.
         this.owner = owner;
+        // Fixed floor used until a project supplies its own minimum.
         SizeConstraints = new WindowSizeConstraints
         {
             MinimumSize = new Vector2(320, 220),
@@ -56,7 +56,7 @@ public sealed class UiBuilderPreviewWindow : Window
             return;
         }
 
-        // Any theme other than None or ZeroLoot falls through to this generic push, and its two
+        // Any theme other than Standard or ZeroLoot falls through to this generic push, and its two
         // colours and two vars must match the counts popped in PostDraw.
         ImGui.PushStyleColor(ImGuiCol.WindowBg, UiBuilderWindow.GetPreviewWindowColor(project.Theme));
         ImGui.PushStyleColor(ImGuiCol.Border, UiBuilderWindow.GetPreviewBorderColor(project.Theme));
